@@ -25,7 +25,7 @@ internal static class StopTTLive
         string details = Path.GetFullPath(args[0]);
         HashSet<string> paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         paths.Add(Path.Combine(details, "LiveScore.exe"));
-        paths.Add(Path.Combine(details, "engine\\node.exe"));
+        paths.Add(Path.Combine(details, "engine", "node.exe"));
 
         try
         {

@@ -21,7 +21,9 @@ namespace LiveScoreDesktop
     internal static class ForecastAlertWorker
     {
         private const string MutexName = "Local\\LiveScoreDesktop.ForecastAlerts";
-        private const string Endpoint =
+        // LIVE_SCORE_ALERTS_FEED points the worker at another feed.
+        private static readonly string Endpoint =
+            Environment.GetEnvironmentVariable("LIVE_SCORE_ALERTS_FEED") ??
             "https://forecasts.example/api/notifications/feed";
         internal static void EnsureStarted()
         {
