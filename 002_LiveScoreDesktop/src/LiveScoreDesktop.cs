@@ -313,7 +313,7 @@ namespace LiveScoreDesktop
 
         private static void Bar(StudioCard card, params Control[] items)
         {
-            FlowLayoutPanel bar = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, 0, 0, 6) };
+            FlowLayoutPanel bar = new FlowLayoutPanel { Height = 46, WrapContents = false, Margin = new Padding(0, 0, 0, 4) };
             bar.Controls.AddRange(items);
             card.Controls.Add(bar);
         }
@@ -562,7 +562,7 @@ namespace LiveScoreDesktop
                     }
                     string link;
                     Caption(card, "Трансляция: " + (feed != null && feed.Streams.TryGetValue(match.Id, out link) ? link : "не сохранена"), main);
-                    TextBox input = new TextBox { Width = 420, Margin = new Padding(0, 8, 10, 0) };
+                    TextBox input = new TextBox { Width = 420, Margin = new Padding(0, 8, 10, 0), BackColor = theme.Raised, ForeColor = ForeColor };
                     Bar(card, input, Button("Сохранить трансляцию", delegate
                     {
                         Run(async delegate
@@ -593,7 +593,7 @@ namespace LiveScoreDesktop
                 Panel header = new Panel { Dock = DockStyle.Top, Height = 64, Padding = new Padding(16, 4, 16, 4) };
                 StudioButton back = Button("Назад", delegate { Show(previous, wasLive); }, 110);
                 back.Dock = DockStyle.Left;
-                DeskRow title = new DeskRow(theme, Join(row.Strategy, leg.Match), Join(leg.League, leg.Label, Odds(leg.Odds)), row.Outcome, main, sub) { Dock = DockStyle.Fill };
+                DeskRow title = new DeskRow(theme, Join(row.Strategy, leg.Match), Join(leg.League, leg.Label, Odds(leg.Odds)), row.Outcome ?? "", main, sub) { Dock = DockStyle.Fill };
                 header.Controls.Add(title);
                 header.Controls.Add(back);
                 WebView2 page = new WebView2 { Dock = DockStyle.Fill };
