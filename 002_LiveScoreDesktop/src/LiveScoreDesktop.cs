@@ -587,7 +587,7 @@ namespace LiveScoreDesktop
             Run(async delegate
             {
                 Uri address = await client.LocalAddressAsync(closing.Token);
-                Show(previous, wasLive);
+                foreach (Control old in broadcast.Controls.Cast<Control>().ToArray()) old.Dispose();
                 ForecastRow row = target.Snapshot();
                 ForecastLeg leg = row.Legs[0];
                 Panel header = new Panel { Dock = DockStyle.Top, Height = 64, Padding = new Padding(16, 4, 16, 4) };
