@@ -269,11 +269,16 @@ namespace LiveScoreDesktop
             view = builder;
             live = fromFeed;
             fresh = true;
-            foreach (Control old in broadcast.Controls.Cast<Control>().ToArray()) old.Dispose();
+            Clear(broadcast);
             broadcast.Visible = false;
             scroll.Visible = true;
             scroll.ScrollTo(0);
             Render();
+        }
+
+        private static void Clear(Control parent)
+        {
+            foreach (Control old in parent.Controls.Cast<Control>().ToArray()) old.Dispose();
         }
 
         private void Render()
@@ -286,7 +291,7 @@ namespace LiveScoreDesktop
             };
             view(card);
             fresh = false;
-            foreach (Control old in scroll.Body.Controls.Cast<Control>().ToArray()) old.Dispose();
+            Clear(scroll.Body);
             scroll.Body.Controls.Add(card);
             Fit();
         }
@@ -416,12 +421,15 @@ namespace LiveScoreDesktop
                         + " · недавно " + (strategy.RecentRate < 0 ? "—" : strategy.RecentRate.ToString("0%", Russian))
                         + (strategy.Open ? " · открыта" : "") + (strategy.Qualified ? " · квалифицирована" : ""));
                 }
-                DateTime date;
-                var days = feed.ChartHistory.Where(item => DateTime.TryParseExact(item.Key, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out date)).OrderBy(item => item.Key, StringComparer.Ordinal).ToArray();
+                var days = feed.ChartHistory.OrderBy(item => item.Key, StringComparer.Ordinal).Select(item =>
+                {
+                    DateTime date;
+                    return DateTime.TryParseExact(item.Key, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out date) ? Tuple.Create(date, item.Value) : null;
+                }).Where(item => item != null).ToArray();
                 if (days.Length > 0)
                 {
                     Caption(card, "Результаты по дням", large);
-                    card.Controls.Add(new ResultsChart(theme, days.Select(item => DateTime.ParseExact(item.Key, "yyyy-MM-dd", CultureInfo.InvariantCulture)).ToArray(), days.Select(item => item.Value).ToArray(), sub, fresh));
+                    card.Controls.Add(new ResultsChart(theme, days.Select(item => item.Item1).ToArray(), days.Select(item => item.Item2).ToArray(), sub, fresh));
                 }
                 Caption(card, "Пробный день", large);
                 ForecastLines(card, feed.TrialForecasts);
@@ -587,7 +595,7 @@ namespace LiveScoreDesktop
             Run(async delegate
             {
                 Uri address = await client.LocalAddressAsync(closing.Token);
-                foreach (Control old in broadcast.Controls.Cast<Control>().ToArray()) old.Dispose();
+                Clear(broadcast);
                 ForecastRow row = target.Snapshot();
                 ForecastLeg leg = row.Legs[0];
                 Panel header = new Panel { Dock = DockStyle.Top, Height = 64, Padding = new Padding(16, 4, 16, 4) };
