@@ -134,7 +134,7 @@ internal sealed class DeskRow : Button {
 	}
 	protected override void OnPaint(PaintEventArgs e) {
 		Graphics graphics = e.Graphics;
-		graphics.Clear(colors.Surface);
+		graphics.Clear(Parent == null ? colors.Surface : Parent.BackColor);
 		if (Width < 28 || Height < 24) return;
 		graphics.SmoothingMode = SmoothingMode.AntiAlias;
 		// Fill alpha runs from 104 to 248 as brightness goes from 0 to 8. A selected row is fully

@@ -39,7 +39,7 @@ namespace LiveScoreDesktop
         {
             if (Width < 25 || Height < 25) { base.OnPaintBackground(e); return; }
             Graphics g = e.Graphics;
-            g.Clear(Color.FromArgb(15, 20, 29));
+            g.Clear(Parent == null ? colors.Surface : Parent.BackColor);
             g.SmoothingMode = SmoothingMode.AntiAlias;
             // Shrinking the size by 2 keeps the outline stroke inside the control.
             using (GraphicsPath path = DeskPaint.Shape(new Rectangle(0, 0, Width - 2, Height - 2), 11))
