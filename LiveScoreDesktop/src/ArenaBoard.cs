@@ -62,9 +62,9 @@ internal sealed class ArenaBoard : Button {
 				// on a 400×258 card scales by 0.645 to 516×258.
 				float scale = Math.Max(Width / (float)image.Width, Height / (float)image.Height);
 				float scaledWidth = image.Width * scale;
-				float height = image.Height * scale;
+				float scaledHeight = image.Height * scale;
 				// 38% of the vertical overflow is cut from the top and 62% from the bottom.
-				graphics.DrawImage(image, (Width - scaledWidth) / 2, (Height - height) * 0.38f, scaledWidth, height);
+				graphics.DrawImage(image, (Width - scaledWidth) / 2, (Height - scaledHeight) * 0.38f, scaledWidth, scaledHeight);
 			}
 			// The gradient is horizontal, almost opaque on the left behind the text and thinning
 			// to alpha 82 on the right.
@@ -108,14 +108,14 @@ internal sealed class ArenaBoard : Button {
 internal sealed class DeskRow : Button {
 	readonly DeskTheme colors;
 	readonly string detail;
-	readonly string end;
+	readonly string badge;
 	readonly Timer animation = new Timer { Interval = 16 };
 	readonly Font secondary;
 	int brightness;
 	bool hovered;
 	public bool Selected { get; set; }
 	public DeskRow(DeskTheme theme, string title, string caption, string badge, Font main, Font sub) {
-		colors = theme; Text = title; detail = caption; end = badge; Font = main; secondary = sub;
+		colors = theme; Text = title; detail = caption; this.badge = badge; Font = main; secondary = sub;
 		AccessibleName = title + " · " + caption;
 		FlatStyle = FlatStyle.Flat; Height = 57; Cursor = Cursors.Hand; DoubleBuffered = true;
 		animation.Tick += delegate {
@@ -143,11 +143,11 @@ internal sealed class DeskRow : Button {
 		using (SolidBrush fill = new SolidBrush(Color.FromArgb(Selected ? 255 : 104 + 18 * brightness, colors.Raised)))
 			graphics.FillPath(fill, shape);
 		// 68 px are reserved on the right for a badge and 18 px for the default "›".
-		int right = string.IsNullOrEmpty(end) ? 18 : 68;
+		int right = string.IsNullOrEmpty(badge) ? 18 : 68;
 		DeskPaint.Text(graphics, Text, Font, new Rectangle(11, 8, Width - 14 - right, 20), Color.FromArgb(239, 245, 253));
 		DeskPaint.Text(graphics, detail, secondary, new Rectangle(11, 30, Width - 14 - right, 17), Color.FromArgb(167, 185, 207));
-		DeskPaint.Text(graphics, end ?? "›", secondary, new Rectangle(Width - right - 4, 0, right - 6, Height),
-			end == "🚫" ? Color.FromArgb(255, 145, 148) : colors.Accent, TextFormatFlags.Right);
+		DeskPaint.Text(graphics, badge ?? "›", secondary, new Rectangle(Width - right - 4, 0, right - 6, Height),
+			badge == "🚫" ? Color.FromArgb(255, 145, 148) : colors.Accent, TextFormatFlags.Right);
 		if (Focused || Selected) using (GraphicsPath focus = DeskPaint.Shape(new Rectangle(0, 1, Width - 2, Height - 3), 8))
 		using (Pen line = new Pen(colors.Accent)) graphics.DrawPath(line, focus);
 	}

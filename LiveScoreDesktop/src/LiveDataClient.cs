@@ -234,13 +234,13 @@ namespace LiveScoreDesktop {
             else if (Integer(Get(root, "missingLeagues")) > 0)
                 warnings.Add("Данные некоторых лиг временно недоступны.");
 
-            HashSet<string> activeTests = new HashSet<string>(StringComparer.Ordinal);
+            HashSet<string> forecastIds = new HashSet<string>(StringComparer.Ordinal);
             // recentResults is read before activeTests. When both hold the same Id, the recent
             // result is the one kept.
             foreach (string key in new[] { "recentResults", "activeTests" })
                 foreach (object row in Items(Get(tests, key))) {
                     ForecastRow forecast = ReadForecast(Object(row));
-                    if (forecast != null && activeTests.Add(forecast.Id)) result.Forecasts.Add(forecast);
+                    if (forecast != null && forecastIds.Add(forecast.Id)) result.Forecasts.Add(forecast);
                 }
             IDictionary<string, object> history = Object(Get(tests, "chartHistory"));
             if (history != null) foreach (KeyValuePair<string, object> item in history) {

@@ -22,10 +22,10 @@ internal static class StopTTLive
     private static int Main(string[] args)
     {
         if (args.Length != 1) return 2;
-        string details = Path.GetFullPath(args[0]);
+        string folder = Path.GetFullPath(args[0]);
         HashSet<string> paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        paths.Add(Path.Combine(details, "LiveScore.exe"));
-        paths.Add(Path.Combine(details, "engine", "node.exe"));
+        paths.Add(Path.Combine(folder, "LiveScore.exe"));
+        paths.Add(Path.Combine(folder, "engine", "node.exe"));
 
         try
         {
