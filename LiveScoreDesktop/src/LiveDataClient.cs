@@ -111,8 +111,7 @@ namespace LiveScoreDesktop {
             // Accepts only 5 to 15 digits, narrower than MatchId's 1 to 18, and returns null
             // before any request. Digits only, so the id goes into the path without escaping.
             if (string.IsNullOrEmpty(id) || id.Length < 5 || id.Length > 15 || !id.All(c => c >= '0' && c <= '9')) return null;
-            Task<IDictionary<string, object>>[] loads = { OptionalDetailsAsync("/api/score/" + id, token), OptionalDetailsAsync("/api/match/" + id, token) };
-            IDictionary<string, object>[] data = await Task.WhenAll(loads).ConfigureAwait(false);
+            IDictionary<string, object>[] data = await Task.WhenAll(OptionalDetailsAsync("/api/score/" + id, token), OptionalDetailsAsync("/api/match/" + id, token)).ConfigureAwait(false);
             // data[0] comes from the score endpoint and data[1] from the match endpoint. Either
             // may be null; Get then returns null and the fields come out empty.
             MatchDetails details = new MatchDetails { Score = Text(Get(data[0], "detail")), Done = Text(Get(data[0], "status")) == "done", Periods = string.Join(" · ", Items(Get(data[0], "periods")).Select(row => Period(Items(row).ToArray())).Where(row => row.Length != 0)), Phase = Text(Get(data[1], "status")) };

@@ -46,9 +46,8 @@ internal sealed class StudioButton : Button {
 			graphics.DrawPath(line, shape);
 		}
 		// Only MiddleCenter centres the text. Every other alignment draws it left-aligned.
-		bool support = TextAlign == ContentAlignment.MiddleCenter;
 		DeskPaint.Text(graphics, Text, Font, new Rectangle(11, 0, Width - 22, Height), Selected ? current.Accent : ForeColor,
-			support ? TextFormatFlags.HorizontalCenter : TextFormatFlags.Default);
+			TextAlign == ContentAlignment.MiddleCenter ? TextFormatFlags.HorizontalCenter : TextFormatFlags.Default);
 	}
 	protected override void Dispose(bool disposing) { if (disposing) timer.Dispose(); base.Dispose(disposing); }
 }
