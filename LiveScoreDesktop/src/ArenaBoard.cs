@@ -169,7 +169,7 @@ internal sealed class StrategyBar : Control {
 		using (GraphicsPath track = DeskPaint.Shape(new Rectangle(0, 2, Width - 1, 5), 2))
 		using (SolidBrush back = new SolidBrush(theme.Raised))
 		using (SolidBrush green = new SolidBrush(theme.Accent))
-		using (SolidBrush red = new SolidBrush(Color.FromArgb(237, 128, 137))) {
+		using (SolidBrush red = new SolidBrush(ResultsChart.Lost)) {
 			graphics.FillPath(back, track);
 			int total = wins + losses;
 			if (total == 0) return;
