@@ -52,10 +52,10 @@ namespace LiveScoreDesktop
             {
                 if (!owner) return;
                 WindowsEvents.Initialize();
-	                // Requests to the feed use TLS 1.2.
-	                System.Net.ServicePointManager.SecurityProtocol =
-	                    SecurityProtocolType.Tls12;
-	                Directory.CreateDirectory(directory);
+                // Requests to the feed use TLS 1.2.
+                System.Net.ServicePointManager.SecurityProtocol =
+                    SecurityProtocolType.Tls12;
+                Directory.CreateDirectory(directory);
                 Application.EnableVisualStyles();
                 using (NotificationCards cards = new NotificationCards(directory))
                 {
@@ -105,41 +105,41 @@ namespace LiveScoreDesktop
                                 cursor.ToString(CultureInfo.InvariantCulture);
                             string json = await client.GetStringAsync(
                                 Endpoint + query).ConfigureAwait(false);
-	                            Batch batch = serializer.Deserialize<Batch>(json);
-	                            foreach (Alert item in batch.events)
-	                            {
-	                                // Skips items at or below the cursor, which have already been
-	                                // handled.
-	                                if (item.seq <= cursor) continue;
-	                                // Preferences are re-read for every item, so a change applies
-	                                // within a batch.
-	                                preferences = DesktopAlerts.ReadPreferences(directory);
-	                                EventTarget target = Target(item.url);
-	                                // When a qualifying alert cannot be shown, this throws before
-	                                // the cursor advances, so the item is retried after the
-	                                // backoff. Items that do not qualify only advance the cursor.
-	                                if (item.category == "forecasts" && target != null &&
-	                                    preferences[0] && (preferences[1] || preferences[2]) &&
-	                                    ((item.kind == "new" && preferences[3]) ||
-	                                    (item.kind == "results" && preferences[4])) &&
-	                                    !cards.Present(item.title, item.body, target,
-	                                        preferences[5], false))
-	                                    throw new InvalidOperationException(
-	                                        "Windows forecast notification unavailable.");
-	                                // Saving after each item keeps alerts already shown from
-	                                // repeating if the process stops mid-batch.
-	                                cursor = item.seq;
-	                                DesktopAlerts.WriteAtomic(cursorPath,
-	                                    cursor.ToString(CultureInfo.InvariantCulture));
-	                            }
-	                            // The server's cursor is adopted even when it is lower than the
-	                            // local one.
-	                            if (batch.cursor != cursor)
-	                            {
-	                                cursor = batch.cursor;
-	                                DesktopAlerts.WriteAtomic(cursorPath,
-	                                    cursor.ToString(CultureInfo.InvariantCulture));
-	                            }
+                            Batch batch = serializer.Deserialize<Batch>(json);
+                            foreach (Alert item in batch.events)
+                            {
+                                // Skips items at or below the cursor, which have already been
+                                // handled.
+                                if (item.seq <= cursor) continue;
+                                // Preferences are re-read for every item, so a change applies
+                                // within a batch.
+                                preferences = DesktopAlerts.ReadPreferences(directory);
+                                EventTarget target = Target(item.url);
+                                // When a qualifying alert cannot be shown, this throws before
+                                // the cursor advances, so the item is retried after the
+                                // backoff. Items that do not qualify only advance the cursor.
+                                if (item.category == "forecasts" && target != null &&
+                                    preferences[0] && (preferences[1] || preferences[2]) &&
+                                    ((item.kind == "new" && preferences[3]) ||
+                                    (item.kind == "results" && preferences[4])) &&
+                                    !cards.Present(item.title, item.body, target,
+                                        preferences[5], false))
+                                    throw new InvalidOperationException(
+                                        "Windows forecast notification unavailable.");
+                                // Saving after each item keeps alerts already shown from
+                                // repeating if the process stops mid-batch.
+                                cursor = item.seq;
+                                DesktopAlerts.WriteAtomic(cursorPath,
+                                    cursor.ToString(CultureInfo.InvariantCulture));
+                            }
+                            // The server's cursor is adopted even when it is lower than the
+                            // local one.
+                            if (batch.cursor != cursor)
+                            {
+                                cursor = batch.cursor;
+                                DesktopAlerts.WriteAtomic(cursorPath,
+                                    cursor.ToString(CultureInfo.InvariantCulture));
+                            }
                             // A success resets the backoff, and the next request is sent at once.
                             delay = 1000;
                             continue;

@@ -15,7 +15,7 @@ using System.Web.Script.Serialization;
 
 namespace LiveScoreDesktop {
     public sealed class LiveDataClient : IDisposable {
-    static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
+        static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
         const int MaxDataBytes = 16 * 1024 * 1024;
         static readonly DateTimeOffset UnixEpoch = new DateTimeOffset(1970, 1, 1, 0, 0, 0, TimeSpan.Zero);
         readonly HttpClient http;

@@ -85,13 +85,13 @@ internal static class StopTTLive
             foreach (ManagementObject row in rows)
             using (row)
             {
-                    entries.Add(new Entry {
-                        Id = Convert.ToInt32(row["ProcessId"]),
-                        Parent = Convert.ToInt32(row["ParentProcessId"]),
-                        Name = row["Name"] as string,
-                        Path = row["ExecutablePath"] as string,
-                        Created = row["CreationDate"] as string
-                    });
+                entries.Add(new Entry {
+                    Id = Convert.ToInt32(row["ProcessId"]),
+                    Parent = Convert.ToInt32(row["ParentProcessId"]),
+                    Name = row["Name"] as string,
+                    Path = row["ExecutablePath"] as string,
+                    Created = row["CreationDate"] as string
+                });
             }
         }
         return entries;
