@@ -53,7 +53,7 @@ namespace LiveScoreDesktop
                 if (!owner) return;
                 WindowsEvents.Initialize();
                 // Requests to the feed use TLS 1.2.
-                System.Net.ServicePointManager.SecurityProtocol =
+                ServicePointManager.SecurityProtocol =
                     SecurityProtocolType.Tls12;
                 Directory.CreateDirectory(directory);
                 Application.EnableVisualStyles();
